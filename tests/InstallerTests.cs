@@ -19,6 +19,7 @@ public sealed class InstallerTests
         Assert.True(File.Exists(Path.Combine(dir, "versions", "1.20.1", "1.20.1.jar")));
         Assert.Equal((Path.Combine(dir, "runtime", "java-runtime-gamma", "bin", "java"), 17), (installed.JavaPath, installed.JavaMajor));
         Assert.Contains("\"JavaMajor\":17", File.ReadAllText(Path.Combine(dir, "alien-installation.json")));
+        Assert.Contains(reports, r => r.Message.StartsWith("Arquivos: 4/4") && r.Percent == 100);
         Assert.Equal(100, reports[^1].Percent);
     }
 
