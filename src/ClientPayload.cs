@@ -11,24 +11,23 @@ public sealed class ClientPayload
     public string DirectoryPath { get; }
     public async Task VerifyAsync(CancellationToken ct = default)
     {
-        var file = Path.Combine(DirectoryPath, "AlienClient-Unified-1.8.9.jar");
+        var file = Path.Combine(DirectoryPath, LauncherProfile.JarName);
         if (!File.Exists(file)) throw new FileNotFoundException("Pacote Alien ausente. Extraia o ZIP completo do launcher.");
         await VerifyFileAsync(file, ct);
         var sums = Path.Combine(DirectoryPath, "SHA256SUMS.txt");
         // The manifest must be exactly one line, the hash, two spaces, then the jar name. Any
         // extra line or different spacing fails.
-        if (!File.Exists(sums) || (await File.ReadAllTextAsync(sums, ct)).Trim() != $"{"0b3014421e5266088bba31d64fd04294713bcd1b14f2ba79e9de7e9c7eace41a"}  {Path.GetFileName(file)}")
+        if (!File.Exists(sums) || (await File.ReadAllTextAsync(sums, ct)).Trim() != $"{LauncherProfile.ClientSha256}  {Path.GetFileName(file)}")
             throw new InvalidDataException("O manifesto de integridade não corresponde ao client validado.");
     }
 
     public static async Task VerifyFileAsync(string file, CancellationToken ct = default)
     {
-        const string expectedSha = "0b3014421e5266088bba31d64fd04294713bcd1b14f2ba79e9de7e9c7eace41a";
         // Rejects empty files and anything over 32 MiB (33,554,432 bytes) before the whole file is
         // hashed.
         if (new FileInfo(file).Length is <= 0 or > 32L * 1024 * 1024) throw new InvalidDataException("Tamanho inválido do pacote Alien.");
         await using var stream = File.OpenRead(file);
-        if (Convert.ToHexString(await SHA256.HashDataAsync(stream, ct)).ToLowerInvariant() != expectedSha) throw new InvalidDataException("Integridade do Alien não confere com a compilação validada.");
+        if (Convert.ToHexString(await SHA256.HashDataAsync(stream, ct)).ToLowerInvariant() != LauncherProfile.ClientSha256) throw new InvalidDataException("Integridade do Alien não confere com a compilação validada.");
         // Hashing read the stream to the end, so rewind it before the zip reader starts. leaveOpen
         // is true because the outer await using owns the stream.
         stream.Position = 0;
@@ -39,7 +38,7 @@ public sealed class ClientPayload
         using var metadata = JsonDocument.Parse(ReadEntry(zip, "mcmod.info"));
         // Any entry whose path contains "/smoke/", in any case, rejects the package even when the
         // version matches.
-        if (!metadata.RootElement.EnumerateArray().Any(m => m.GetProperty("modid").GetString() == "alienclient" && m.GetProperty("version").GetString() == "0.11.0-alpha.1") || zip.Entries.Any(e => e.FullName.Contains("/smoke/", StringComparison.OrdinalIgnoreCase))) throw new InvalidDataException("Versão ou conteúdo incorreto do pacote Alien.");
+        if (!metadata.RootElement.EnumerateArray().Any(m => m.GetProperty("modid").GetString() == "alienclient" && m.GetProperty("version").GetString() == LauncherProfile.ClientVersion) || zip.Entries.Any(e => e.FullName.Contains("/smoke/", StringComparison.OrdinalIgnoreCase))) throw new InvalidDataException("Versão ou conteúdo incorreto do pacote Alien.");
     }
 
     private static string ReadEntry(ZipArchive zip, string name)
@@ -60,8 +59,8 @@ public sealed class ClientPayload
         await VerifyAsync(ct);
         var mods = Path.Combine(instance, "mods");
         Directory.CreateDirectory(mods);
-        var destination = Path.Combine(mods, "AlienClient-Unified-1.8.9.jar");
-        var candidates = Directory.EnumerateFiles(mods, "*.jar").Concat(Directory.Exists(Path.Combine(mods, "1.8.9")) ? Directory.EnumerateFiles(Path.Combine(mods, "1.8.9"), "*.jar") : []).ToArray();
+        var destination = Path.Combine(mods, LauncherProfile.JarName);
+        var candidates = Directory.EnumerateFiles(mods, "*.jar").Concat(Directory.Exists(Path.Combine(mods, LauncherProfile.MinecraftVersion)) ? Directory.EnumerateFiles(Path.Combine(mods, LauncherProfile.MinecraftVersion), "*.jar") : []).ToArray();
         // If the jar in place already verifies and no other Alien jar exists, nothing moves and an
         // empty array is returned. A failed check falls through to a full redeploy, but IO errors
         // propagate.
@@ -72,7 +71,7 @@ public sealed class ClientPayload
         var moved = new List<(string Original, string Backup)>();
         try
         {
-            await using (var input = File.OpenRead(Path.Combine(DirectoryPath, "AlienClient-Unified-1.8.9.jar"))) await using (var output = File.Create(staging)) await input.CopyToAsync(output, ct);
+            await using (var input = File.OpenRead(Path.Combine(DirectoryPath, LauncherProfile.JarName))) await using (var output = File.Create(staging)) await input.CopyToAsync(output, ct);
             await VerifyFileAsync(staging, ct);
             ct.ThrowIfCancellationRequested();
             // This also backs up the destination and copies in mods/1.8.9. Each gets its own GUID
