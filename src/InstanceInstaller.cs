@@ -4,7 +4,6 @@ using CmlLib.Core.Installer.Forge.Versions;
 using CmlLib.Core.ProcessBuilder;
 using System.Diagnostics;
 using System.Text.Json;
-using System.Threading;
 
 namespace AlienLauncher.Core;
 
@@ -44,20 +43,19 @@ public sealed class InstanceInstaller(string root, ClientPayload payload)
         if (profile.Alien)
         {
             progress?.Report(new("Instalando/verificando Forge 11.15.1.2318 com Java 8..."));
-            var forge = new ForgeVersion(profile.Version, "11.15.1.2318") { Files = [new ForgeVersionFile { Type = "installer", SHA1 = "ec0293ff0776b8831f2ed90511bab76e635dda0c", DirectUrl = "https://maven.minecraftforge.net/net/minecraftforge/forge/1.8.9-11.15.1.2318-1.8.9/forge-1.8.9-11.15.1.2318-1.8.9-installer.jar" }] };
+            var forge = new ForgeVersion(profile.Version, LauncherProfile.ForgeBuild) { Files = [new ForgeVersionFile { Type = "installer", SHA1 = "ec0293ff0776b8831f2ed90511bab76e635dda0c", DirectUrl = "https://maven.minecraftforge.net/net/minecraftforge/forge/1.8.9-11.15.1.2318-1.8.9/forge-1.8.9-11.15.1.2318-1.8.9-installer.jar" }] };
             var installer = new ForgeInstallerVersionMapper().CreateInstaller(forge); id = installer.VersionName;
-            var jar = File.Exists(runtime.MinecraftPath.GetVersionJsonPath(id));
             // Forge runs only on repair or when its version JSON is absent. Reloading the versions
             // afterwards lets the new id resolve.
-            if (repair || !jar) { await installer.Install(runtime.MinecraftPath, runtime.GameInstaller, new ForgeInstallOptions { JavaPath = java, SkipIfAlreadyInstalled = !repair, InstallerOutput = new Progress<string>(_ => progress?.Report(new("Instalando Forge com Java 8..."))), CancellationToken = ct }); await runtime.GetAllVersionsAsync(ct); }
-            if (!id.StartsWith("1.8.9", StringComparison.Ordinal) || !id.Contains("11.15.1.2318", StringComparison.Ordinal) || !id.Contains("forge", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("O instalador retornou um perfil Forge inesperado.");
+            if (repair || !File.Exists(runtime.MinecraftPath.GetVersionJsonPath(id))) { await installer.Install(runtime.MinecraftPath, runtime.GameInstaller, new ForgeInstallOptions { JavaPath = java, SkipIfAlreadyInstalled = !repair, InstallerOutput = new Progress<string>(_ => progress?.Report(new("Instalando Forge com Java 8..."))), CancellationToken = ct }); await runtime.GetAllVersionsAsync(ct); }
+            if (!id.StartsWith(LauncherProfile.MinecraftVersion, StringComparison.Ordinal) || !id.Contains(LauncherProfile.ForgeBuild, StringComparison.Ordinal) || !id.Contains("forge", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("O instalador retornou um perfil Forge inesperado.");
             await runtime.InstallAsync(id, ct);
             await payload.DeployAsync(directory, ct);
         }
         ct.ThrowIfCancellationRequested();
         // This record is written only after every step succeeds, so a cancelled or failed install
         // leaves none.
-        await File.WriteAllTextAsync(Path.Combine(directory, "alien-installation.json"), JsonSerializer.Serialize(new { Minecraft = profile.Version, Alien = profile.Alien, VersionId = id, Mod = profile.Alien ? "0.11.0-alpha.1" : null, ModSha256 = profile.Alien ? "0b3014421e5266088bba31d64fd04294713bcd1b14f2ba79e9de7e9c7eace41a" : null, JavaMajor = major, InstalledAt = DateTimeOffset.UtcNow }), ct);
+        await File.WriteAllTextAsync(Path.Combine(directory, "alien-installation.json"), JsonSerializer.Serialize(new { Minecraft = profile.Version, profile.Alien, VersionId = id, Mod = profile.Alien ? LauncherProfile.ClientVersion : null, ModSha256 = profile.Alien ? LauncherProfile.ClientSha256 : null, JavaMajor = major, InstalledAt = DateTimeOffset.UtcNow }), ct);
         progress?.Report(new LauncherProgress($"Instalação verificada. Java {major}.", 100));
         return new InstalledProfile(runtime, id, java, directory, major);
     }
